@@ -45,3 +45,19 @@ public class DuckFreeze : TimeScaleEffect
 
     protected override float Scale => 0.02f;
 }
+
+[Effect("slow_mo", 30f, "slow_mo", "fast_forward", "freeze")]
+public class SlowMotion : TimeScaleEffect
+{
+    public SlowMotion(PriroTiaMod mod, NetworkClient client) : base(mod, client) { }
+
+    protected override float Scale => 0.5f;
+}
+
+[Effect("fast_forward", 30f, "slow_mo", "fast_forward", "freeze")]
+public class FastForward : TimeScaleEffect
+{
+    public FastForward(PriroTiaMod mod, NetworkClient client) : base(mod, client) { }
+
+    protected override float Scale => 2f;
+}
