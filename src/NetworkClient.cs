@@ -53,9 +53,9 @@ public class NetworkClient
             {
                 using var tcp = new TcpClient();
                 tcp.Connect(HOST, PORT);
-                m_stream = tcp.GetStream();
+                var stream = m_stream = tcp.GetStream();
                 m_mod.Logger.LogInfo($"Connected to the effect service on {HOST}:{PORT}.");
-                Read(m_stream);
+                Read(stream);
                 m_mod.Logger.LogInfo("The effect service closed the connection.");
             }
             catch (SocketException) { }

@@ -29,7 +29,7 @@ namespace Game
             managers.AddComponent<DataTracking>().money = START_MONEY;
             managers.AddComponent<UpgradePriceUpdater>();
             managers.AddComponent<QuickMessage>();
-            managers.AddComponent<co>().loadingScreenRoot = Hidden<Transform>("Loading Screen").gameObject;
+            managers.AddComponent<co>().loadingScreenRoot = Hidden<Canvas>("Loading Screen").gameObject;
             var settings = managers.AddComponent<SettingsPanel>();
             settings.settingsCanvas = Hidden<Canvas>("Settings");
             settings.controlsCanvas = Hidden<Canvas>("Controls");
