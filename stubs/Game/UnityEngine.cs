@@ -231,8 +231,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 v, float d) => new(v.x * d, v.y * d, v.z * d);
         public static Vector3 operator /(Vector3 v, float d) => new(v.x / d, v.y / d, v.z / d);
-
-        public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
     public struct Color
