@@ -236,6 +236,8 @@ public class Bomb : MonoBehaviour
         if (body != null) body.isKinematic = true;
     }
 
+    // A native call in the game, so a patch on it always takes.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LightFuse() => isLit = true;
 }
 

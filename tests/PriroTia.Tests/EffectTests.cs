@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ConnectorLib.JSON;
 using Game;
+using HarmonyLib;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -224,6 +225,21 @@ public class EffectTests : StoreTest
         Assert.All(lit, b => Assert.InRange(Vector3.Distance(b.transform.position, Player.transform.position), 0f, 4f));
         Assert.All(lit, b => Assert.False(b.GetComponent<Rigidbody>().isKinematic));
     }
+
+    // Copies that spawn but won't light are already in the store: a retry would only add a ring.
+    [Fact]
+    public void RingOfFire_FailsWhenNoFuseLights()
+    {
+        var harmony = new Harmony("PriroTia.Tests.fuse");
+        harmony.Patch(AccessTools.Method(typeof(Bomb), nameof(Bomb.LightFuse)), prefix: new HarmonyMethod(typeof(EffectTests), nameof(WetFuse)));
+        try
+        {
+            Assert.Equal(EffectStatus.Failure, Run("bomb_ring").status);
+        }
+        finally { harmony.UnpatchAll(harmony.Id); }
+    }
+
+    private static bool WetFuse() => throw new InvalidOperationException("The fuse won't light.");
 
     [Fact]
     public void HotPotato_PutsABombCopyInHand()

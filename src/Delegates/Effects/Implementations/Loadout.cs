@@ -264,7 +264,7 @@ public class RingOfFire : DuckEffect
 
         // Six, evenly, at radius three.
         const int BOMBS = 6;
-        int lit = 0;
+        int lit = 0, spawnedCount = 0;
         for (int i = 0; i < BOMBS; i++)
         {
             // Steps of 60 degrees starting on the +x axis, on a flat ring three units out and 1.5
@@ -277,6 +277,7 @@ public class RingOfFire : DuckEffect
             var spawned = Bombs.Spawn(at);
             // The first failed spawn ends the ring; later positions aren't tried.
             if (spawned == null) break;
+            spawnedCount++;
             try
             {
                 Bombs.Light(spawned);
@@ -285,7 +286,10 @@ public class RingOfFire : DuckEffect
             catch (Exception e) { Mod.Logger.LogWarning($"[bomb_ring] {e.Message}"); }
         }
 
-        // A partial ring still counts as success; only zero lit bombs asks for a retry.
+        // A partial ring still counts as success; zero lit bombs asks for a retry only when nothing
+        // was spawned, since retrying would spawn another ring.
+        if (lit == 0 && spawnedCount > 0)
+            return EffectResponse.Failure(request.id, "The fuse wouldn't light - see the BepInEx log.");
         if (lit == 0)
             return EffectResponse.Retry(request.id, "There's no bomb in the store to copy.");
 
