@@ -53,9 +53,3 @@ namespace BepInEx.Unity.IL2CPP
         }
     }
 }
-
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    // The effects import this namespace; nothing in it is called.
-    public static class MonoBehaviourExtensions { }
-}

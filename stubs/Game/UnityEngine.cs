@@ -198,9 +198,6 @@ namespace UnityEngine
         }
     }
 
-    // Named by an alias in the effects; nothing of it is called.
-    public static class Physics2D { }
-
     public struct Vector2
     {
         public float x, y;

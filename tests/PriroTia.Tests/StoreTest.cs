@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using ConnectorLib.JSON;
 using Game;
-using PriroTia;
 using Xunit;
 using Object = UnityEngine.Object;
 

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Unity.IL2CPP.Utils;
 using ConnectorLib.JSON;
 using Unity.Cinemachine;
-using UnityEngine;
 using Mathf = UnityEngine.Mathf;
-using Random = UnityEngine.Random;
 using Vector3 = UnityEngine.Vector3;
 
 namespace PriroTia.Delegates.Effects.Implementations

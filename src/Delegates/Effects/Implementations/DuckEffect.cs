@@ -1,5 +1,4 @@
 using ConnectorLib.JSON;
-using Unity.Cinemachine;
 using UnityEngine;
 
 namespace PriroTia.Delegates.Effects.Implementations

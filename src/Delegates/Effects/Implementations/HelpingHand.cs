@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ConnectorLib.JSON;
-using UnityEngine;
 
 namespace PriroTia.Delegates.Effects.Implementations;
 

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using BepInEx.Unity.IL2CPP.Utils;
 using ConnectorLib.JSON;
-using Unity.Cinemachine;
 using UnityEngine;
 using Mathf = UnityEngine.Mathf;
-using Object = UnityEngine.Object;
-using Physics2D = UnityEngine.Physics2D;
 using Random = UnityEngine.Random;
 using Vector3 = UnityEngine.Vector3;
 

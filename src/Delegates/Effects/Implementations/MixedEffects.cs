@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx.Logging;
 using ConnectorLib.JSON;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using UnityEngine;
 
 namespace PriroTia.Delegates.Effects.Implementations
 {
